@@ -32,6 +32,14 @@ namespace Ixledor.UPnp
 
         static void Main(string[] args)
         {
+            string iface = args.Length > 0 ? args[0] : "127.0.0.1";
+            if (!Start(iface, new ConnUPnPService(), args.Length > 1 ? args[1] : null))
+            {
+                Environment.Exit(1);
+            }
+            System.Console.WriteLine("Gateway description at " + igdDevice.LocationURL + ", Enter stops it");
+            System.Console.ReadLine();
+            Stop();
         }
 
         /// <summary>
@@ -375,6 +383,7 @@ namespace Ixledor.UPnp
         /// </summary>
         private static void startSearchForNextHopUpnp()
         {
+            if (nextHopIpAddress == null) { return; }
             System.Console.WriteLine("startSearchForNextHopUpnp:start");
             if (scp == null)
             {
