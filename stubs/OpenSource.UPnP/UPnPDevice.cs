@@ -211,7 +211,7 @@ namespace OpenSource.UPnP
                     targets.Add((device.DeviceURN, udn + "::" + device.DeviceURN));
                     targets.AddRange(device.Services.Select(s => (s.ServiceURN, udn + "::" + s.ServiceURN)));
                 }
-                foreach ((string target, string usn) in targets.Distinct().Where(t => st.Groups[1].Value == "ssdp:all" || st.Groups[1].Value == t.Item1))
+                foreach ((string target, string usn) in targets.Where(t => st.Groups[1].Value == "ssdp:all" || st.Groups[1].Value == t.Item1))
                 {
                     string answer = "HTTP/1.1 200 OK\r\nCACHE-CONTROL: max-age=" + lifetime + "\r\nEXT:\r\nLOCATION: " + LocationURL
                         + "\r\nSERVER: UPnP/1.0\r\nST: " + target + "\r\nUSN: " + usn + "\r\n\r\n";
