@@ -6,7 +6,6 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
-using System.Text.RegularExpressions;
 using System.Threading;
 using System.Xml.Linq;
 
@@ -185,21 +184,16 @@ namespace OpenSource.UPnP
         /// </summary>
         private void AnswerSearches(Socket udp)
         {
-            byte[] buffer = new byte[4096];
             while (true)
             {
                 EndPoint sender = new IPEndPoint(IPAddress.Any, 0);
-                string request;
-                try
-                {
-                    request = Encoding.ASCII.GetString(buffer, 0, udp.ReceiveFrom(buffer, ref sender));
-                }
-                catch (Exception)
+                string request = UPnPSmartControlPoint.Receive(udp, ref sender);
+                if (request == null)
                 {
                     return; // StopDevice closed the socket
                 }
-                Match st = Regex.Match(request, @"^ST:\s*(\S+)", RegexOptions.IgnoreCase | RegexOptions.Multiline);
-                if (!request.StartsWith("M-SEARCH") || !st.Success)
+                string st = UPnPSmartControlPoint.Header(request, "ST");
+                if (!request.StartsWith("M-SEARCH") || st == null)
                 {
                     continue;
                 }
@@ -211,7 +205,7 @@ namespace OpenSource.UPnP
                     targets.Add((device.DeviceURN, udn + "::" + device.DeviceURN));
                     targets.AddRange(device.Services.Select(s => (s.ServiceURN, udn + "::" + s.ServiceURN)));
                 }
-                foreach ((string target, string usn) in targets.Where(t => st.Groups[1].Value == "ssdp:all" || st.Groups[1].Value == t.Item1))
+                foreach ((string target, string usn) in targets.Where(t => st == "ssdp:all" || st == t.Item1))
                 {
                     string answer = "HTTP/1.1 200 OK\r\nCACHE-CONTROL: max-age=" + lifetime + "\r\nEXT:\r\nLOCATION: " + LocationURL
                         + "\r\nSERVER: UPnP/1.0\r\nST: " + target + "\r\nUSN: " + usn + "\r\n\r\n";

@@ -52,30 +52,47 @@ namespace OpenSource.UPnP
             socket.Close();
         }
 
-        private void Receive()
+        /// <summary>
+        /// Waits for one SSDP message; null once the socket is closed.
+        /// </summary>
+        internal static string Receive(Socket udp, ref EndPoint sender)
         {
             byte[] buffer = new byte[4096];
+            try
+            {
+                return Encoding.ASCII.GetString(buffer, 0, udp.ReceiveFrom(buffer, ref sender));
+            }
+            catch (Exception)
+            {
+                return null;
+            }
+        }
+
+        internal static string Header(string message, string name)
+        {
+            Match header = Regex.Match(message, "^" + name + @":\s*(\S+)", RegexOptions.IgnoreCase | RegexOptions.Multiline);
+            return header.Success ? header.Groups[1].Value : null;
+        }
+
+        private void Receive()
+        {
             while (true)
             {
                 EndPoint sender = new IPEndPoint(IPAddress.Any, 0);
-                string answer;
-                try
-                {
-                    answer = Encoding.ASCII.GetString(buffer, 0, socket.ReceiveFrom(buffer, ref sender));
-                }
-                catch (Exception)
+                string answer = Receive(socket, ref sender);
+                if (answer == null)
                 {
                     return; // Stop closed the socket
                 }
-                Match location = Regex.Match(answer, @"^LOCATION:\s*(\S+)", RegexOptions.IgnoreCase | RegexOptions.Multiline);
-                if (!location.Success)
+                string location = Header(answer, "LOCATION");
+                if (location == null)
                 {
                     continue;
                 }
                 try
                 {
-                    XElement root = XDocument.Parse(Http.GetStringAsync(location.Groups[1].Value).Result).Root;
-                    UPnPDevice device = ReadDevice(root.Element(root.Name.Namespace + "device"), location.Groups[1].Value);
+                    XElement root = XDocument.Parse(Http.GetStringAsync(location).Result).Root;
+                    UPnPDevice device = ReadDevice(root.Element(root.Name.Namespace + "device"), location);
                     lock (handedOut)
                     {
                         if (!handedOut.Add(device.UniqueDeviceName))
