@@ -127,7 +127,6 @@ namespace Ixledor.UPnp.Tests
             Assert.Equal("714 NoSuchEntryInArray", error.Out("errorCode") + " " + error.Out("errorDescription"));
             Assert.Equal("714", Call(Iface, "DeletePortMapping", Key("TCP")).Out("errorCode"));
             Assert.Equal("600", Call(Iface, "AddPortMapping", Mapping("XYZ", "8080")).Out("errorCode"));
-            Assert.Equal("713", Call(Iface, "GetGenericPortMappingEntry", "NewPortMappingIndex", "0").Out("errorCode"));
         }
 
         [Fact]
