@@ -44,8 +44,8 @@ namespace Ixledor.UPnp
 
         /// <summary>
         /// Stops the advertised gateway and the control point. igdDevice is stopped but kept, so a
-        /// later Start reuses the built device tree and only binds it again. The control point is
-        /// dropped, so the next search creates a fresh one.
+        /// later Start reuses the built device tree and only binds it again. The control point and
+        /// the next hop it found are dropped, so the next search creates a fresh one.
         /// </summary>
         public static void Stop()
         {
@@ -61,8 +61,10 @@ namespace Ixledor.UPnp
                 scp.Stop();
             }
             // Set to null after Stop so startSearchForNextHopUpnp builds a new control point and
-            // does not reuse a stopped one.
+            // does not reuse a stopped one. The service it found goes with it and is searched again.
             scp = null;
+            nextHopNatService = null;
+            nextHopNatDevice = null;
             GC.Collect();
         }
 

@@ -61,6 +61,11 @@ namespace Ixledor.UPnp.Tests
                 Assert.Null(ConnUPnP.getNextHopNatService());
                 upstream = StartUpstream();
                 Assert.NotNull(WaitFor(ConnUPnP.getNextHopNatService));
+
+                // Stop drops the control point with the service it found; a reset then searches anew.
+                ConnUPnP.Stop();
+                ConnUPnP.resetNextHopNatService();
+                Assert.NotNull(WaitFor(ConnUPnP.getNextHopNatService));
             }
             finally
             {
